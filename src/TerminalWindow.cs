@@ -416,15 +416,16 @@ internal sealed class TerminalWindow
 
     private void SiftUsage(int requestedPage = 0)
     {
-        if (TerminalCommands.SiftHelp.Length <= listingLines)
+        // The blank line written after every command takes one listing line too.
+        if (TerminalCommands.SiftHelp.Length < listingLines)
         {
             siftHelpPage = null;
             foreach (var line in TerminalCommands.SiftHelp) Write(line);
             return;
         }
-        // One line of each page is used by the page header. With listingLines 12, each page holds
-        // 11 help lines, so page 3 shows help lines 23 to 33.
-        int contentLines = Math.Max(1, listingLines - 1);
+        // One line of each page is used by the page header and one by the blank line after it. With
+        // listingLines 12, each page holds 10 help lines, so page 3 shows help lines 21 to 30.
+        int contentLines = Math.Max(1, listingLines - 2);
         int pages = TerminalCommands.ListingPages(TerminalCommands.SiftHelp.Length, contentLines);
         // The clamp keeps NEXT past the last page on the last page, and PREV past the first on the
         // first.
