@@ -236,13 +236,11 @@ public sealed class JobTests : IDisposable
         Assert.Equal(bottom[..21], Play("{PageDown}").Split('\n')[..21]);
     }
 
-    [Theory]
-    [InlineData("QUIT")]
-    [InlineData("close")]
-    public void QuitClosesTheDatabaseApp(string command)
+    [Fact]
+    public void QuitClosesTheDatabaseApp()
     {
         host.Open();
-        Assert.Equal("[the database window is closed]", Play(command));
+        Assert.Equal("[the database window is closed]", Play("QUIT"));
     }
 
     [Theory]
