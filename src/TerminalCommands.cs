@@ -307,7 +307,7 @@ public static class TerminalCommands
         if (query.StartsWith("<") && Parse(query[1..], out double lt)) return have < lt;
         // The dash search starts after the first character so "-5" is read as a negative number,
         // not as a range.
-        int dash = query.IndexOf('-', 1);
+        int dash = query.Length > 1 ? query.IndexOf('-', 1) : -1;
         // Range ends may be given in either order: "30-20" behaves like "20-30".
         if (dash > 0 && Parse(query[..dash], out double a) && Parse(query[(dash + 1)..], out double b)) return have >= Math.Min(a, b) && have <= Math.Max(a, b);
         // Exact numbers match within 0.01, so "12" matches 12.0 but not 12.5.

@@ -56,6 +56,7 @@ public class TerminalCommandsTests
     [InlineData("salary", "30,000 Crows", true)]
     [InlineData("salary", "¢r29,000-31,000", true)]
     [InlineData("salary", "31000", false)]
+    [InlineData("salary", "crows", false)]
     [InlineData("height", "180-185", true)]
     [InlineData("height", "170", false)]
     [InlineData("height", "tall", true)]
