@@ -11,7 +11,6 @@ namespace GovernmentTerminal;
 
 internal sealed class TerminalWindow
 {
-    private const int Columns = 46, Rows = 15;
     private static readonly Dictionary<int, TerminalWindow> Windows = new();
 
     private static readonly Evidence.DataKey[] RevealedKeys =
@@ -44,7 +43,7 @@ internal sealed class TerminalWindow
     private int page;
     private int? siftHelpPage;
     private int scroll;
-    private int listingLines = 12;
+    private int listingLines = TerminalCommands.ListingLines;
     private Human selected;
     private bool cursor, closing;
 
@@ -119,7 +118,7 @@ internal sealed class TerminalWindow
 
         foreach (var item in originals) item.Item1.SetActive(false);
         foreach (var line in TerminalCommands.Banner(CityName(), "GOVERNMENT DATABASE")) Write(line);
-        Write(new string('-', Columns));
+        Write(new string('-', TerminalCommands.Columns));
         Write("SECURE SESSION ESTABLISHED");
         Write("Type HELP for commands. F8 restores the original screen.");
         Write("Up/Down: earlier commands. PageUp: scroll.");
@@ -153,7 +152,7 @@ internal sealed class TerminalWindow
             // Two lines are reserved for the blank line and the prompt. For a 700-unit area with
             // 30-unit spacing, floor(23.3) - 2 = 21. The clamp keeps the result between 12 and 21.
             int measured = (int)Math.Floor(fullHeight / spacing) - 2;
-            listingLines = Math.Clamp(measured, 12, 21);
+            listingLines = Math.Clamp(measured, TerminalCommands.ListingLines, TerminalCommands.MaximumListingLines);
         }
         catch (Exception ex)
         {
@@ -307,7 +306,7 @@ internal sealed class TerminalWindow
         {
             if (c == '\b') Backspace();
             else if (c == '\n' || c == '\r') Submit();
-            else if (!char.IsControl(c) && buffer.Length < 120) buffer += c;
+            else if (!char.IsControl(c) && buffer.Length < TerminalCommands.MaximumCommandLength) buffer += c;
         }
         Render();
     }
@@ -511,8 +510,8 @@ internal sealed class TerminalWindow
         Write($"{matches.Count} RECORD(S) / PAGE {page + 1} OF {TerminalCommands.PageCount(matches.Count)}");
         // Ten records per page, numbered across pages. Page 2 lists 11 to 20, the same numbers
         // OPEN accepts.
-        int start = page * 10;
-        for (int i = start; i < Math.Min(start + 10, matches.Count); i++) Write($"{i + 1,4}  {matches[i].GetCitizenName()}");
+        int start = page * TerminalCommands.ResultsPerPage;
+        for (int i = start; i < Math.Min(start + TerminalCommands.ResultsPerPage, matches.Count); i++) Write($"{i + 1,4}  {matches[i].GetCitizenName()}");
         if (matches.Count == 0) Write("No records returned by database.");
     }
 
@@ -590,7 +589,7 @@ internal sealed class TerminalWindow
     private void Write(string message)
     {
         // Lines are wrapped to 46 columns, and only the newest 500 lines are kept.
-        output.AddRange(TerminalCommands.Wrap(message, Columns));
+        output.AddRange(TerminalCommands.Wrap(message, TerminalCommands.Columns));
         if (output.Count > 500) output.RemoveRange(0, output.Count - 500);
     }
 
