@@ -205,7 +205,7 @@ public static class TerminalCommands
             case "salary":
                 // Salary ignores thousands commas and a currency word or sign, so "30,000 crows"
                 // compares as 30000.
-                return NumberMatches(Get(field).Replace(",", ""), value.Replace(",", "").Replace("¢r", "", System.StringComparison.OrdinalIgnoreCase).Replace("crows", "", System.StringComparison.OrdinalIgnoreCase).Trim());
+                return NumberMatches(Get(field).Replace(",", ""), value.Replace(",", "").Replace("¢r", "", StringComparison.OrdinalIgnoreCase).Replace("crows", "", StringComparison.OrdinalIgnoreCase).Trim());
             case "height":
                 // A number is matched first; otherwise the height class is checked.
                 if (NumberMatches(Get("height"), value)) return true;
@@ -237,8 +237,8 @@ public static class TerminalCommands
             {
                 // Hair colour and style are searched as one word list, so every query word must
                 // appear in either field.
-                var words = (Get("hair") + " " + Get("hairstyle")).ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
-                return value.ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
+                var words = (Get("hair") + " " + Get("hairstyle")).ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                return value.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries)
                     .Select(w => w == "none" || w == "nohair" || w == "no" || w == "shaved" ? "bald" : w)
                     .All(words.Contains);
             }
@@ -262,7 +262,7 @@ public static class TerminalCommands
             case "name":
             case "job":
             case "address":
-                return Get(field).IndexOf(value, System.StringComparison.OrdinalIgnoreCase) >= 0;
+                return Get(field).IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
             case "initials":
             {
                 string needInitials = Squash(value).Replace(".", "");
@@ -289,8 +289,8 @@ public static class TerminalCommands
     /// <summary>Every word of the value appears in the label, in any order.</summary>
     static bool WordsMatch(string label, string value)
     {
-        string[] words = label.ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
-        return value.ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries).All(w => words.Contains(w));
+        string[] words = label.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return value.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries).All(w => words.Contains(w));
     }
 
     /// <summary>Numeric filter: a plain number, a range (20-30), or a comparison (>40, &lt;20, >=18).</summary>
