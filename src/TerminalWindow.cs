@@ -234,8 +234,7 @@ internal sealed class TerminalWindow
             Render();
         }
 
-        string typed = Input.inputString ?? "";
-        Type(typed, physical: true);
+        Type(Input.inputString ?? "", physical: true);
 
         // Unscaled time makes the cursor blink every half second even while game time is paused.
         // Rendering happens only when the blink state changes.
@@ -259,7 +258,7 @@ internal sealed class TerminalWindow
             if (camera == null) camera = Camera.main;
             if (camera == null) return false;
             var ray = new Ray(camera.transform.position, camera.transform.forward);
-            return col.Raycast(ray, out var f, 3f);
+            return col.Raycast(ray, out _, 3f);
         }
         catch { return false; }
     }
@@ -533,13 +532,12 @@ internal sealed class TerminalWindow
         // already appears in the record.
         Reveal(selected);
         var d = selected.descriptors;
-        int print = selected.fingerprintLoop;
         Write("Name:          " + Safe(() => selected.GetCitizenName()));
         Write("Date of Birth: " + Safe(() => selected.birthday));
         Write("Gender:        " + Safe(() => TerminalCommands.Label(selected.gender.ToString())));
         Write("Eyes:          " + Safe(() => TerminalCommands.Label(d.eyeColour.ToString(), "Eyes")));
         Write("Height:        " + Safe(() => $"{Math.Round((double)d.heightCM)} cm ({TerminalCommands.Label(d.height.ToString())})"));
-        Write("Fingerprint:   " + TerminalCommands.PrintIdentifier(print));
+        Write("Fingerprint:   " + TerminalCommands.PrintIdentifier(selected.fingerprintLoop));
         Write("Shoe Size:     " + Safe(() => d.shoeSize.ToString()));
         Write("Blood Type:    " + Safe(() => TerminalCommands.BloodType(selected.bloodType.ToString())));
         Write("Address:       " + Safe(() => selected.home != null ? selected.home.name : "No fixed address"));
