@@ -191,11 +191,11 @@ public static class TerminalCommands
     }
 
     /// <summary>Does a profile's field hold a given filter value?</summary>
-    public static bool Matches(IReadOnlyDictionary<string, string> p, string field, string value)
+    public static bool Matches(IReadOnlyDictionary<string, string> profile, string field, string value)
     {
         string Get(string key)
         {
-            return p.TryGetValue(key, out string got) && got != null ? got : "";
+            return profile.TryGetValue(key, out string got) && got != null ? got : "";
         }
         switch (field)
         {

@@ -471,9 +471,9 @@ internal sealed class TerminalWindow
     /// </summary>
     private static Dictionary<string, string> Profile(Human h)
     {
-        var p = new Dictionary<string, string>();
+        var profile = new Dictionary<string, string>();
         var d = h.descriptors;
-        void Add(string key, Func<string> get) { try { p[key] = get() ?? ""; } catch { p[key] = ""; } }
+        void Add(string key, Func<string> get) { try { profile[key] = get() ?? ""; } catch { profile[key] = ""; } }
         bool HasFeature(Descriptors.FacialFeature feature)
         {
             var features = d.facialFeatures;
@@ -501,7 +501,7 @@ internal sealed class TerminalWindow
         Add("job", () => h.job == null ? "Unemployed" : h.job.name);
         Add("address", () => h.home == null ? "" : h.home.name);
         Add("fingerprint", () => h.fingerprintLoop >= 0 ? TerminalCommands.PrintIdentifier(h.fingerprintLoop) : "");
-        return p;
+        return profile;
     }
 
     private void Results()
